@@ -1,0 +1,26 @@
+using System.Windows;
+using EternityLauncher.Localization;
+using EternityLauncher.Services;
+using WpfBinding = System.Windows.Data.Binding;
+using WpfColor = System.Windows.Media.Color;
+using WpfKeyboard = System.Windows.Input.Keyboard;
+
+namespace EternityLauncher.ViewModels;
+
+/// <summary>
+/// The phase the launcher screen is in.
+/// </summary>
+public enum LauncherState
+{
+    /// <summary>
+    /// These four share names and order with PatchPhase; Ready, Starting and Error have no phase
+    /// counterpart.
+    /// </summary>
+    Checking,
+    Verifying,
+    Downloading,
+    Applying,
+    Ready,
+    Starting,
+    Error,
+}
