@@ -203,7 +203,7 @@ public sealed class PatchEngine
                         counted = 0;
                         if (++failures == DownloadAttempts)
                         {
-                            throw new PatchException(PatchError.CorruptDownload, file.Path);
+                            throw new PatchException(PatchError.DownloadFailed, file.Path);
                         }
                         // Waits 2 s after the first mismatch and 4 s after the second; the third
                         // throws.
