@@ -29,4 +29,11 @@ public static class GameInstall
         }
         return false;
     }
+
+    /// <summary>Starts the game's program, with the game folder as its working directory.</summary>
+    public static void Start(string gameDirectory, string executable) =>
+        Process.Start(new ProcessStartInfo(PatchPaths.ResolveInside(gameDirectory, executable))
+        {
+            WorkingDirectory = gameDirectory,
+        })?.Dispose();
 }
