@@ -80,9 +80,6 @@ public sealed class PatchClient
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
             Counted(await _inner.ReadAsync(buffer, ct));
 
-        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
-            ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
-
         public override void Flush() { }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
