@@ -176,6 +176,7 @@ public sealed class PatchEngine
                 {
                     // Resto de una parada anterior; si estaba corrupto, siguiente pasada.
                     Interlocked.Add(ref received, file.CompressedSize);
+                    Interlocked.Increment(ref filesDone);
                     Report();
                     return;
                 }

@@ -42,8 +42,8 @@ public sealed class PatchPlan
     public long DownloadBytes => ToDownload.DistinctBy(f => f.Sha256).Sum(f => f.CompressedSize);
 
     /// <summary>
-    /// Counts each content once, like DownloadBytes; ApplyAsync checks free space against this
-    /// figure.
+    /// Counts every file, unlike DownloadBytes, because each path is written to disk even when it
+    /// shares its content; ApplyAsync checks free space against this figure.
     /// </summary>
-    public long InstallBytes => ToDownload.DistinctBy(f => f.Sha256).Sum(f => f.Size);
+    public long InstallBytes => ToDownload.Sum(f => f.Size);
 }
