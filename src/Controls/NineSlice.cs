@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WpfBinding = System.Windows.Data.Binding;
-using WpfColor = System.Windows.Media.Color;
 
 namespace EternityLauncher.Controls;
 

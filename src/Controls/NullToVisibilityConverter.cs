@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Data;
-using WpfBinding = System.Windows.Data.Binding;
 
 namespace EternityLauncher.Controls;
 

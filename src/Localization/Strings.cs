@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
-using System.Windows;
-
-using WpfBinding = System.Windows.Data.Binding;
 
 namespace EternityLauncher.Localization;
 

@@ -1,10 +1,3 @@
-using System.Windows;
-using EternityLauncher.Localization;
-using EternityLauncher.Services;
-using WpfBinding = System.Windows.Data.Binding;
-using WpfColor = System.Windows.Media.Color;
-using WpfKeyboard = System.Windows.Input.Keyboard;
-
 namespace EternityLauncher.ViewModels;
 
 /// <summary>
